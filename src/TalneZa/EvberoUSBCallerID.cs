@@ -100,7 +100,7 @@ namespace TalneZa
         const byte RESET_DEVICE = 0x04;
         const byte CHECK_LINE = 0x05;
         const byte DTMF = 0x00;
-        const byte DTMFDIVERTED = 0x5b;
+        const byte DTMFDIVERTED = 0x0B;
         const byte FSK1 = 0x04;
         const byte FSK2 = 0x80;
         const int FSK_DateTimeLen = 8;
