@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace USB_CallerID_Test.Tests
@@ -29,6 +30,18 @@ namespace USB_CallerID_Test.Tests
             Assert.Equal("0833000a0201010f %", cid.Log);
 
             Assert.Null(control.CheckLine(103));
+        }
+
+        [Fact]
+        public void GetInfoOpensAClosedDeviceAndIsEmptyWhenItCannot()
+        {
+            using (USBCallerID closed = new USBCallerID())
+            {
+                Assert.Equal(Info, closed.GetInfo());
+                Directory.Delete(Folder, true);
+                Assert.Equal("", closed.GetInfo());
+                Assert.True(closed.AutoCheck);
+            }
         }
 
         [Theory]

@@ -83,6 +83,21 @@ namespace USB_CallerID_Test.Tests
         }
 
         [Fact]
+        public void PollingGoesOnAfterAHandlerThrows()
+        {
+            Start();
+            bool thrown = false;
+            Find<USBCallerID>("usbCallerID1").NewCID += e =>
+            {
+                if (!thrown) { thrown = true; throw new InvalidOperationException(); }
+            };
+            Queue(1, Dtmf(1, "0211"));
+            Queue(2, Dtmf(2, "0212"));
+            Assert.True(WaitFor(() => Cell("Tel", 2) != ""));
+            Assert.True(thrown);
+        }
+
+        [Fact]
         public void TheFilterDropsTheCountryPrefixAndAreaCodeWhileItIsOn()
         {
             Start();

@@ -249,8 +249,10 @@ namespace TalneZa
                 {
                     wasenabled = autocheck;
                     autocheck = false;
-                    OpenDevice();
-                    ret = getInfo();
+                    if (OpenDevice() == true)
+                    {
+                        ret = getInfo();
+                    }
                     CloseDevice();
                     autocheck = wasenabled;
                     return ret;
@@ -306,7 +308,7 @@ namespace TalneZa
                         }
                         return true;
                     }
-                    else
+                    else if (dev.Info.IdVendor == VID && dev.Info.IdProduct == PID)
                     {
                         Index--;
                     }
@@ -394,6 +396,10 @@ namespace TalneZa
             }
             catch
             {
+                if (autocheck == true)
+                {
+                    timer1.Enabled = true;
+                }
                 return null;
             }
         }
@@ -457,6 +463,7 @@ namespace TalneZa
             }
             catch
             {
+                timer1.Enabled = true;
             }
         }
         void dn_OnDeviceNotify(object sender, DeviceNotifyEventArgs e)

@@ -237,8 +237,7 @@ namespace USB_CallerID_Test
                 {
                     btimer = autocheck;
                     autocheck = false;
-                    OpenDevice();
-                    ret = getInfo();
+                    if (OpenDevice()) ret = getInfo();
                     CloseDevice();
                     autocheck = btimer;
 
@@ -303,7 +302,7 @@ namespace USB_CallerID_Test
 
                         return true;
                     }
-                    else Index--;
+                    else if (tdev.Info.IdVendor == VID && tdev.Info.IdProduct == PID) Index--;
 
                 return false;
             }
@@ -371,7 +370,11 @@ namespace USB_CallerID_Test
                 if (autocheck) timer1.Enabled = true;
                 return tCID;
             }
-            catch { return null; }
+            catch
+            {
+                if (autocheck) timer1.Enabled = true;
+                return null;
+            }
         }
 
         public void SetLED(bool value)
@@ -417,7 +420,7 @@ namespace USB_CallerID_Test
                 ClearCache();
                 timer1.Enabled = true;
             }
-            catch { }
+            catch { timer1.Enabled = true; }
         }      
         #endregion
         #region Events

@@ -16,7 +16,7 @@ namespace LibUsbDotNet.DeviceNotify
 
     public class DeviceNotifyEventArgs : EventArgs
     {
-        public UsbDeviceInfo Device { get; } = new UsbDeviceInfo();
+        public UsbDeviceInfo Device { get; } = new UsbDeviceInfo(0x1363, 0x1202);
         public EventType EventType { get; internal set; }
     }
 

@@ -2,7 +2,8 @@
 // the members that USBCallerID and EvberoUSBCallerID call. The box is the folder named by the environment
 // variable USB_CALLERID_DEVICE: it is plugged in while that folder exists. Its file "info" is the device's
 // info text, "line101".."line110" queue the frames of lines 1 to 10 (one frame a line, hex bytes
-// separated by spaces) and "led" holds the LED's state.
+// separated by spaces) and "led" holds the LED's state. As on a real bus, a root hub (vendor 0x1d6b) is
+// listed before the box.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +18,7 @@ namespace LibUsbDotNet.Usb
             get
             {
                 UsbDeviceList list = new UsbDeviceList();
+                list.Add(new UsbDevice(new UsbDeviceInfo(0x1d6b, 0x0002)));
                 UsbDevice dev = new UsbDevice();
                 if (dev.IsPlugged) list.Add(dev);
                 return list;
@@ -30,10 +32,20 @@ namespace LibUsbDotNet.Usb
         const int GET_INFO = 0x02;
         const int CHECK_LINE = 0x05;
 
-        readonly string folder = Environment.GetEnvironmentVariable("USB_CALLERID_DEVICE");
+        readonly string folder;
         bool open;
 
-        public UsbDeviceInfo Info { get; } = new UsbDeviceInfo();
+        public UsbDeviceInfo Info { get; }
+
+        public UsbDevice() : this(new UsbDeviceInfo(0x1363, 0x1202))
+        {
+        }
+
+        internal UsbDevice(UsbDeviceInfo info)
+        {
+            Info = info;
+            if (info.IdVendor == 0x1363) folder = Environment.GetEnvironmentVariable("USB_CALLERID_DEVICE");
+        }
 
         internal bool IsPlugged
         {
@@ -98,7 +110,13 @@ namespace LibUsbDotNet.Usb.Main
 
     public class UsbDeviceInfo
     {
-        public int IdVendor { get { return 0x1363; } }
-        public int IdProduct { get { return 0x1202; } }
+        public int IdVendor { get; }
+        public int IdProduct { get; }
+
+        internal UsbDeviceInfo(int vendor, int product)
+        {
+            IdVendor = vendor;
+            IdProduct = product;
+        }
     }
 }
