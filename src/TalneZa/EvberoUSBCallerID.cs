@@ -206,7 +206,7 @@ namespace TalneZa
         {
             get
             {
-                return autocheck; ;
+                return autocheck;
             }
             set
             {
@@ -221,7 +221,7 @@ namespace TalneZa
         {
             get
             {
-                return autofilter; ;
+                return autofilter;
             }
             set
             {
@@ -360,7 +360,7 @@ namespace TalneZa
             {
                 CID c = new CID();
                 timer1.Enabled = false;
-                int retlen = mDev.IOControlMessage(GET_DATA, CHECK_LINE, line, 0, buffer, 500);
+                mDev.IOControlMessage(GET_DATA, CHECK_LINE, line, 0, buffer, 500);
                 if (buffer[0] == 0)
                 {
                     ClearCache();
@@ -433,7 +433,7 @@ namespace TalneZa
                 {
                     chnl = 101;
                 }
-                int retlen = mDev.IOControlMessage(GET_DATA, CHECK_LINE, chnl, 0, buffer, 500);
+                mDev.IOControlMessage(GET_DATA, CHECK_LINE, chnl, 0, buffer, 500);
                 chnl++;
                 if (buffer[0] == 0)
                 {
@@ -502,7 +502,7 @@ namespace TalneZa
                 if (buffer[cnt] == 0x55)
                 {
                     while (cnt < ulen && buffer[cnt] == 0x55) cnt++;
-                    while (cnt < ulen && buffer[cnt] != 0x80 && buffer[cnt] != 0x04) cnt++;
+                    while (cnt < ulen && buffer[cnt] != FSK2 && buffer[cnt] != FSK1) cnt++;
                 }
                 if (cnt >= ulen)
                 {
