@@ -602,17 +602,17 @@ namespace USB_CallerID_Test
 
         private string FilterID(string cid)
         {
-            string ttt = "";
+            string nid = "";
             if (cid == string.Empty) return "";
-            ttt = cid;
+            nid = cid;
             if (cid.StartsWith("0098", StringComparison.Ordinal)) cid = "0" + cid.Substring(4);
             else if (cid.StartsWith("098", StringComparison.Ordinal)) cid = "0" + cid.Substring(3);
             else if (cid.StartsWith("98", StringComparison.Ordinal) && cid.Length > 8) cid = "0" + cid.Substring(2);
             if (!cid.StartsWith("0", StringComparison.Ordinal) && cid.Length > 8) cid = "0" + cid;
             if (areacode.Length > 0 && cid.StartsWith(areacode, StringComparison.Ordinal))
-                ttt = cid.Substring(areacode.Length);
-            else ttt = cid;
-            return ttt;
+                nid = cid.Substring(areacode.Length);
+            else nid = cid;
+            return nid;
         }
 
         private void ClearCache()

@@ -53,19 +53,19 @@ namespace USB_CallerID_Test
             Hide();
             timer1.Enabled = false;
         }
-        double i;
+        double step;
         public void splash()
         {
             Opacity = 0;
             Show();
-            i = 0.02; ;
+            step = 0.02;
             timer1.Enabled = true;
         }
 
         private void timer1_Tick(object sender, EventArgs e)
         {
             if (Opacity < 1)
-                Opacity += i;
+                Opacity += step;
             else
                 timer1.Enabled = false;
         }

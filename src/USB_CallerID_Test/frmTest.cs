@@ -326,7 +326,7 @@ namespace USB_CallerID_Test
             if (sfdSave.ShowDialog() != DialogResult.OK)
                 return;
             string fileName = sfdSave.FileName;
-            if ((fileName != null ? !(fileName == "") : false))
+            if (!string.IsNullOrEmpty(fileName))
             {
                 txtLog.SaveFile(sfdSave.FileName, RichTextBoxStreamType.UnicodePlainText);
             }
@@ -334,11 +334,11 @@ namespace USB_CallerID_Test
 
         private void btnClearList_Click(object sender, EventArgs e)
         {
-            foreach (DataGridViewRow current in dgvData.Rows)
+            foreach (DataGridViewRow row in dgvData.Rows)
             {
-                current.Cells["Type"].Value = "";
-                current.Cells["Tel"].Value = "";
-                current.Cells["Time"].Value = "";
+                row.Cells["Type"].Value = "";
+                row.Cells["Tel"].Value = "";
+                row.Cells["Time"].Value = "";
             }
         }
 
