@@ -39,12 +39,12 @@ namespace LibUsbDotNet.Usb
 
         public UsbDevice() : this(new UsbDeviceInfo(0x1363, 0x1202))
         {
+            folder = Environment.GetEnvironmentVariable("USB_CALLERID_DEVICE");
         }
 
         internal UsbDevice(UsbDeviceInfo info)
         {
             Info = info;
-            if (info.IdVendor == 0x1363) folder = Environment.GetEnvironmentVariable("USB_CALLERID_DEVICE");
         }
 
         internal bool IsPlugged
